@@ -638,7 +638,6 @@ namespace PelneVio.geom
 
                 writer.WriteEndElement();
                 writer.Flush();
-                writer.Close();
                 if (do_compress)
                 {
                     astream.Seek(0, SeekOrigin.Begin);

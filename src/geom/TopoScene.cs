@@ -532,7 +532,7 @@ namespace PelneVio.geom
                 // i even when earlier ones are skipped.
                 extruderId++;
                 TopoModel total = new TopoModel();
-                if (!usedExtruders[extruderId])
+                if (!singleFile && !usedExtruders[extruderId])
                     continue;
                 foreach (TopoGroup tg in groups)
                 {

@@ -72,6 +72,7 @@ namespace PelneVio.utils
             // it.
             Trans.host.Connection.injectManualCommand("M999");
             timer.Interval = 1000;
+            timer.Tick -= Send110;
             timer.Tick += Send110;
             timer.Start();
         }
