@@ -2,6 +2,7 @@ using System;
 using System.Collections.Generic;
 using System.Diagnostics;
 using System.IO;
+using System.Linq;
 using System.Threading;
 using System.Windows.Forms;
 using PelneVio;
@@ -27,6 +28,10 @@ namespace PelneVio.Tests
                 if (window == null || window.IsDisposed)
                 {
                     window = new MainWindow();
+                    // With a handle, other threads reach the window through Invoke as in the
+                    // program; WaitFor lets the window's thread answer.
+                    window.CreateControl();
+                    IntPtr handle = window.Handle;
                 }
                 Trans.host = window;
                 return window;
@@ -55,26 +60,25 @@ namespace PelneVio.Tests
         }
 
         /// <summary>
-        /// Runs action; every dialog that opens meanwhile is handed to answer (which may click
-        /// or close it) and its title is returned. A dialog still open after answer is closed.
+        /// Runs action; every window that opens meanwhile is handed to answer (which may click
+        /// or fill it in), its title is noted, and then it is closed.
         /// </summary>
         public static List<string> AnswerDialogs(Action action, Action<Form> answer = null)
         {
             List<string> titles = new List<string>();
+            HashSet<Form> seen = new HashSet<Form>();
             System.Windows.Forms.Timer timer = new System.Windows.Forms.Timer();
             timer.Interval = 100;
             timer.Tick += (s, e) =>
             {
-                foreach (Form f in new List<Form>(Application.OpenForms.Count > 0 ? ToList(Application.OpenForms) : new List<Form>()))
+                foreach (Form f in Application.OpenForms.Cast<Form>().ToList())
                 {
-                    if (f != window && f.Visible && f.Modal)
+                    if (f != window && f.Visible && seen.Add(f))
                     {
                         titles.Add(f.Text);
                         answer?.Invoke(f);
-                        if (f.Visible)
-                        {
-                            f.Close();
-                        }
+                        // Closed later, as a dialog that it opens in turn must be answered too.
+                        f.BeginInvoke((Action)f.Close);
                     }
                 }
             };
@@ -85,7 +89,6 @@ namespace PelneVio.Tests
             }
             finally
             {
-                timer.Stop();
                 timer.Dispose();
             }
             return titles;
@@ -149,16 +152,6 @@ namespace PelneVio.Tests
             s.WriteLine("endsolid cube");
             File.WriteAllText(path, s.ToString());
             return path;
-        }
-
-        private static List<Form> ToList(FormCollection forms)
-        {
-            List<Form> list = new List<Form>();
-            foreach (Form f in forms)
-            {
-                list.Add(f);
-            }
-            return list;
         }
     }
 }
