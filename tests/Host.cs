@@ -30,8 +30,9 @@ namespace PelneVio.Tests
                     window = new MainWindow();
                     // With a handle, other threads reach the window through Invoke as in the
                     // program; WaitFor lets the window's thread answer.
-                    window.CreateControl();
-                    IntPtr handle = window.Handle;
+                    // Shown as in the program: PerformClick clicks only buttons that can be
+                    // selected.
+                    window.Show();
                 }
                 Trans.host = window;
                 return window;
@@ -61,7 +62,9 @@ namespace PelneVio.Tests
 
         /// <summary>
         /// Runs action; every window that opens meanwhile is handed to answer (which may click
-        /// or fill it in), its title is noted, and then it is closed.
+        /// or fill it in), its title is noted, and then it is closed and disposed: Mono leaves an
+        /// owned message box to the finalizer, whose layout of the main window fails when the
+        /// test domain unloads and loses the run's result.
         /// </summary>
         public static List<string> AnswerDialogs(Action action, Action<Form> answer = null)
         {
@@ -76,6 +79,7 @@ namespace PelneVio.Tests
                     if (f != window && f.Visible && seen.Add(f))
                     {
                         titles.Add(f.Text);
+                        f.FormClosed += (o, a) => window?.BeginInvoke((Action)f.Dispose);
                         answer?.Invoke(f);
                         // Closed later, as a dialog that it opens in turn must be answered too.
                         f.BeginInvoke((Action)f.Close);
@@ -90,6 +94,10 @@ namespace PelneVio.Tests
             finally
             {
                 timer.Dispose();
+            }
+            if (window != null)
+            {
+                WaitFor(() => seen.All(f => f.IsDisposed));
             }
             return titles;
         }

@@ -911,8 +911,7 @@ namespace PelneVio.geom
                 else if (printer.DumpAreaDepth + printer.DumpAreaFront >= depth)
                 {
                     // Dump area back is at bed back -> use front
-                    offy = printer.BedFront + (-(depth - printer.DumpAreaFront));
-                    depth += offy;
+                    depth = printer.DumpAreaFront;
                 }
                 else if (printer.DumpAreaLeft <= 0)
                 {
@@ -923,8 +922,7 @@ namespace PelneVio.geom
                 else if (printer.DumpAreaWidth + printer.DumpAreaLeft >= width)
                 {
                     // Dump area is at right side -> use left side
-                    offx = printer.BedLeft + width - printer.DumpAreaLeft;
-                    width += offx;
+                    width = printer.DumpAreaLeft;
                 }
             }
             foreach (TopoGroup tg in groups)
@@ -965,10 +963,10 @@ namespace PelneVio.geom
             RHBoundingBox box = new RHBoundingBox();
             foreach (TopoGroup tg in groups)
                 box.Add(tg.BoundingBox);
-            // This centers on the full print area from the plain bounding boxes, regardless of the
-            // dump area offsets used above.
-            double dx2 = printer.BedLeft + printer.PrintAreaWidth * 0.5 - box.Center.x;
-            double dy2 = printer.BedFront + printer.PrintAreaDepth * 0.5 - box.Center.y;
+            // This centers on the usable region from the plain bounding boxes, so a K8200 keeps
+            // the packed groups clear of its dump area.
+            double dx2 = offx + width * 0.5 - box.Center.x;
+            double dy2 = offy + depth * 0.5 - box.Center.y;
             foreach (TopoGroup tg in groups)
             {
                 tg.Position.x += dx2; tg.Position.y += dy2;
