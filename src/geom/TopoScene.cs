@@ -877,7 +877,7 @@ namespace PelneVio.geom
         /// <summary>
         /// A single group is just centered, even after a failed packing. Two or more groups are
         /// packed with a border into the usable area, and then the whole arrangement is centered on
-        /// the print area.
+        /// that area.
         /// </summary>
         public void Autoposition()
         {
