@@ -49,13 +49,14 @@ namespace PelneVio.Tests
         public void PerExtruderValuesAddMergeAndFlatten()
         {
             IniFile first = Read("e1.ini", "[print]\nretract_length = 0.8,1.5\ntemperature = 210\nstart_filament_gcode = M1\nlayer = 0.2\n");
-            IniFile second = Read("e2.ini", "[print]\nretract_length = 1.0\ntemperature = 215\nstart_filament_gcode = M2\nlayer = 0.3\n");
+            IniFile second = Read("e2.ini", "[print]\nretract_length = 1.0\ntemperature = 215\nstart_filament_gcode = M2\nlayer = 0.3\n[new]\nx = 1\n");
             IniSection print = first.sections["print"];
             first.Merge(second, 2);
             Assert.Equal("retract_length=0.8,1.5,1.0", print.entries["retract_length"]);
             Assert.Equal("210,215", print.StringValue("temperature"));
             Assert.Equal("M1;M2", print.StringValue("start_filament_gcode"));
             Assert.Equal("0.2", print.StringValue("layer"));
+            Assert.Equal("1", first.sections["new"].StringValue("x"));
 
             IniFile single = new IniFile();
             single.Read(Host.Temp("e1.ini"), 0);
@@ -85,7 +86,7 @@ namespace PelneVio.Tests
         [Fact]
         public void PrinterConditionsCombineAndCompare()
         {
-            IniSection s = Read("cond.ini", "[p]\nprinter_model = MK3S\nbed = 250\nname = \"Big (2)\"\nzero = 0\n").sections["p"];
+            IniSection s = Read("cond.ini", "[p]\nprinter_model = MK3S\nbed = 250\nname = \"Big (2)\"\nzero = 0\nheated = 0,1\n").sections["p"];
             Assert.True(s.MatchesPrinterCondition("printer_model =~ /MK3.*/ and bed >= 250"));
             Assert.False(s.MatchesPrinterCondition("printer_model !~ /mk3.*/"));
             Assert.True(s.MatchesPrinterCondition("bed < 100 or bed > 200"));
@@ -95,6 +96,8 @@ namespace PelneVio.Tests
             Assert.False(s.MatchesPrinterCondition("missing =~ /x/"));
             Assert.True(s.MatchesPrinterCondition("missing == 0"));
             Assert.True(s.MatchesPrinterCondition("@@@"));
+            Assert.True(s.MatchesPrinterCondition("heated[1]") && !s.MatchesPrinterCondition("heated[0]"));
+            Assert.False(s.entries.ContainsKey("heated[1]"));
         }
 
         [Fact]

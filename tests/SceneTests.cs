@@ -201,13 +201,17 @@ namespace PelneVio.Tests
             Array.ForEach(files, f => File.Delete(Host.Temp(f)));
             WithPrinter("extruder_count=3", () =>
             {
+                scene.NewGroup(); // empty, as while a repair runs
                 Load(Stl("save20", 20), Stl("save10", 10));
-                scene.Groups[1].Models[0].ExtruderId = 2;
-                for (int hint = 2; hint >= 0; hint--)
+                scene.Groups[2].Models[0].ExtruderId = 2;
+                Assert.Empty(Host.AnswerDialogs(() =>
                 {
-                    w.comboSlicerHint.SelectedIndex = hint;
-                    w.SaveFile(Host.Temp(files[hint]));
-                }
+                    for (int hint = 2; hint >= 0; hint--)
+                    {
+                        w.comboSlicerHint.SelectedIndex = hint;
+                        w.SaveFile(Host.Temp(files[hint]));
+                    }
+                }));
                 w.SaveFile(Host.Temp("all.obj"));
                 w.checkPerExtruder.Checked = true;
                 try
@@ -357,6 +361,19 @@ namespace PelneVio.Tests
             finally
             {
                 Directory.Delete(result, true);
+            }
+
+            // A tool that cannot start leaves the model in its group.
+            string tool = Path.Combine(Application.StartupPath, "RepairTool");
+            Directory.Move(tool, tool + ".off");
+            try
+            {
+                Host.Window.buttonRepair.PerformClick();
+                Assert.True(g.Models.Single().triangles.Count == 12 && Size(g) == 20);
+            }
+            finally
+            {
+                Directory.Move(tool + ".off", tool);
             }
         }
 

@@ -335,6 +335,7 @@ namespace PelneVio.geom
         /// <param name="options">a combination of OPTION_PRETTY_PRINT, OPTION_DONT_COMPRESS and OPTION_MERGE_GROUPS</param>
         public static void ExportScene(TopoScene scene, string filename, int options = 0, int infillExtruder = -1)
         {
+            FileStream fs = null;
             try
             {
                 IPrinter printer = Trans.host.ActivePrinter;
@@ -344,7 +345,6 @@ namespace PelneVio.geom
                 bool do_compress = (OPTION_DONT_COMPRESS & options) == 0;
                 bool do_merge = (OPTION_MERGE_GROUPS & options) == OPTION_MERGE_GROUPS;
 
-                FileStream fs = null;
                 MemoryStream astream = null;
                 ZipFile zip = null;
                 XmlTextWriter writer = null;
@@ -588,7 +588,7 @@ namespace PelneVio.geom
                 writer.WriteAttributeString("id", "1");
                 for (int i = 0; i < objectCount; i++)
                 {
-                    RHVector3 o_shift = origin_shift[scene.Groups[i].Models.First()];
+                    RHVector3 o_shift = origin_shift[scene.Groups.Where(g => g.Models.Count > 0).ElementAt(i).Models.First()];
                     writer.WriteStartElement("instance");
                     writer.WriteAttributeString("objectid", i.ToString());
                     writer.WriteStartElement("deltax");
@@ -654,6 +654,7 @@ namespace PelneVio.geom
             }
             catch (Exception e)
             {
+                if (fs != null) fs.Close();
                 // Export errors are only shown to the user and are not rethrown.
                 Trans.host.HostWindow.InvokeIfRequired(delegate (ISynchronizeInvoke c)
                 {

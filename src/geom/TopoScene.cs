@@ -405,7 +405,7 @@ namespace PelneVio.geom
             tempScene.propagateChanges = false; // no events
             TopoGroup tempGroup = repairGroup.CopyAsEmptyGroup(tempScene);
             // The model leaves its group and stays outside the scene until RepairExited imports a
-            // result.
+            // result, or until the tool fails to start.
             repairGroup.UnbindModel(m, false);
             tempGroup.outside = repairGroup.outside;
             tempGroup.AddModel(m);
@@ -449,6 +449,9 @@ namespace PelneVio.geom
             {
                 // Start failed, invalid input for example
                 Trans.host.LogError(ex.ToString());
+                // The model goes back into its group.
+                repairGroup.AddModel(m);
+                repairGroup.UpdateBoundingBox();
                 // Clearing both fields lets a later repair request start.
                 procRepair = null;
                 repairGroup = null;

@@ -281,6 +281,7 @@ namespace PelneVio.utils
                 if (!sections.ContainsKey(s.name))
                 {
                     sections.Add(s.name, new IniSection(s.name, this));
+                    sections[s.name].Merge(s, extruder);
                 }
                 else
                 {

@@ -258,7 +258,7 @@ namespace PelneVio.utils
                 // A bare key is true when its value is non-empty and its integer value is nonzero.
                 if (printerKey != null && printerKey.Length > 0)
                 {
-                    return IntValue(cond) != 0;
+                    return NumberConversion.ToInteger(printerKey) != 0;
                 }
                 Console.WriteLine("Unparsable condition:" + cond);
             }

@@ -91,7 +91,7 @@ namespace PelneVio.utils
         {
             if (PropertyChanged != null)
             {
-                CUtil.InvokeIfRequired(Trans.host.HostWindow, c =>
+                CUtil.InvokeIfRequired(Trans.host?.HostWindow, c =>
                 {
                     PropertyChanged(this, new PropertyChangedEventArgs(propertyName));
                 });
@@ -485,9 +485,10 @@ namespace PelneVio.utils
                     // text is the signed step, e.g. "-0.1" or "50".
                     g.DrawString(stepValue.ToString("0.##"), font, sbrush, new RectangleF(101 * csf.Width, 75 * csf.Height, 100 * csf.Width, 32 * csf.Height), stringFormat);
 
-                    // Font and brush are created on each paint and disposed here.
+                    // Font, brush and format are created on each paint and disposed here.
                     font.Dispose();
                     sbrush.Dispose();
+                    stringFormat.Dispose();
                 }
                 else
                 {
@@ -822,7 +823,7 @@ namespace PelneVio.utils
         [Category("MovePanel")]
         [Description("Possible step sizes")]
         [DisplayName("PossibleValues")]
-        [DefaultValue(true)]
+        [DefaultValue("0.1;1;10;50")]
         [Browsable(true)]
         public string PossibleValues
         {

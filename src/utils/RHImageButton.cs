@@ -26,7 +26,7 @@ namespace PelneVio.utils
         {
             if (null != PropertyChanged)
             {
-                CUtil.InvokeIfRequired(Trans.host.HostWindow, delegate
+                CUtil.InvokeIfRequired(Trans.host?.HostWindow, delegate
                 {
                     PropertyChanged(this, new PropertyChangedEventArgs(propertyName));
 
@@ -261,6 +261,14 @@ namespace PelneVio.utils
             Invalidate();
         }
 
+        /// <summary>
+        /// Pressing and releasing the left button switches between the hover and the pressed image.
+        /// </summary>
+        private void RHImageButton_MouseButton(object sender, MouseEventArgs e)
+        {
+            Invalidate();
+        }
+
         private System.ComponentModel.IContainer components = null;
 
         protected override void Dispose(bool disposing)
@@ -286,6 +294,8 @@ namespace PelneVio.utils
             this.Paint += new System.Windows.Forms.PaintEventHandler(this.RHImageButton_Paint);
             this.MouseEnter += new System.EventHandler(this.RHImageButton_MouseEnter);
             this.MouseLeave += new System.EventHandler(this.RHImageButton_MouseLeave);
+            this.MouseDown += new System.Windows.Forms.MouseEventHandler(this.RHImageButton_MouseButton);
+            this.MouseUp += new System.Windows.Forms.MouseEventHandler(this.RHImageButton_MouseButton);
             this.ResumeLayout(false);
         }
     }

@@ -92,7 +92,7 @@ namespace PelneVio.utils
         {
             if (null != PropertyChanged)
             {
-                CUtil.InvokeIfRequired(Trans.host.HostWindow, delegate
+                CUtil.InvokeIfRequired(Trans.host?.HostWindow, delegate
                 {
                     PropertyChanged(this, new PropertyChangedEventArgs(propertyName));
 
@@ -134,7 +134,7 @@ namespace PelneVio.utils
                    
                 }
 
-                if (sliderImage != null)
+                else if (sliderImage != null)
                 {
                     g.DrawImage(sliderImage, gap * csf.Width, 12 * csf.Height, 314 * csf.Width, 4 * csf.Height);
                 }
@@ -161,6 +161,7 @@ namespace PelneVio.utils
                     g.DrawString(this.text + " - " + this.currentValue.ToString("0.00")+ "°C", font, this.textBrush, new RectangleF(10 * csf.Width, 0, this.Width - add, this.Height), stringFormat);
 
                     font.Dispose();
+                    stringFormat.Dispose();
                 }
                 else if (this.text.Length > 0)
                 {
@@ -171,6 +172,7 @@ namespace PelneVio.utils
                     g.DrawString(this.text, font, this.textBrush, new RectangleF(10 * csf.Width, 0, this.Width - 20 * csf.Width, this.Height), stringFormat);
 
                     font.Dispose();
+                    stringFormat.Dispose();
                 }
 
 
@@ -415,7 +417,7 @@ namespace PelneVio.utils
                 }
                 this.text = value;
                 Invalidate();
-                NotifyPropertyChanged("text");
+                NotifyPropertyChanged("Text");
                 // Changing the text also fires SliderValueChanged with the unchanged set value.
                 if (SliderValueChanged != null) SliderValueChanged((int)this.setValue);
             }
