@@ -203,6 +203,7 @@ namespace PelneVio.Tests
             {
                 scene.NewGroup(); // empty, as while a repair runs
                 Load(Stl("save20", 20), Stl("save10", 10));
+                scene.Groups[1].Models[0].ExtruderId = 1; // extruder 0 unused
                 scene.Groups[2].Models[0].ExtruderId = 2;
                 Assert.Empty(Host.AnswerDialogs(() =>
                 {
@@ -224,7 +225,7 @@ namespace PelneVio.Tests
                 }
             });
             Assert.Equal(new[] { "PK", "<?", "<?" }, files.Take(3).Select(f => File.ReadAllText(Host.Temp(f)).Substring(0, 2)));
-            Assert.False(File.Exists(Host.Temp("ext_2.stl")));
+            Assert.False(File.Exists(Host.Temp("ext_1.stl")));
             scene.Clear();
             Load(files.Select(Host.Temp).ToArray());
             Assert.Equal(new[] { 12, 12, 24, 12, 12, 12, 12, 24 }, scene.Groups.Select(g => g.Models.Sum(m => m.triangles.Count)));

@@ -262,7 +262,7 @@ namespace PelneVio.Tests
         {
             using (Printer p = new Printer())
             {
-                for (int round = 0; round < 2; round++)
+                for (int round = 0; round < 3; round++)
                 {
                     Host.Window.Connection.injectManualCommand("M112");
                     Host.WaitFor(() => Application.OpenForms.OfType<FatalErrorDialog>().Any(f => f.Visible));
