@@ -82,10 +82,10 @@ namespace PelneVio.geom
         public void NotifyPropertyChanged(string propertyName = "")
         {
             if (PropertyChanged != null && propagateChanges)
-                CUtil.InvokeIfRequired(Trans.host.HostWindow, (Action<System.ComponentModel.ISynchronizeInvoke>)((obj) =>
+                CUtil.InvokeIfRequired(Trans.host.HostWindow, (obj) =>
                 {
                     PropertyChanged(this, new System.ComponentModel.PropertyChangedEventArgs(propertyName));
-                }));
+                });
         }
         #endregion
 
@@ -157,18 +157,18 @@ namespace PelneVio.geom
         public void FireSceneChanged()
         {
             if (SceneChanged != null)
-                CUtil.InvokeIfRequired(Trans.host.HostWindow, (Action<System.ComponentModel.ISynchronizeInvoke>)((obj) =>
+                CUtil.InvokeIfRequired(Trans.host.HostWindow, (obj) =>
                 {
                     SceneChanged(this);
-                }));
+                });
         }
         public void FireMeshChanged()
         {
             if (MeshChanged != null)
-                CUtil.InvokeIfRequired(Trans.host.HostWindow, (Action<System.ComponentModel.ISynchronizeInvoke>)((obj) =>
+                CUtil.InvokeIfRequired(Trans.host.HostWindow, (obj) =>
                 {
                     MeshChanged(this);
-                }));
+                });
         }
 
         /// <summary>
@@ -177,10 +177,10 @@ namespace PelneVio.geom
         private void GroupPropertyChangedEventHandler(object sender, System.ComponentModel.PropertyChangedEventArgs e)
         {
             if (e.PropertyName == "Selected" && SelectionChanged != null  && propagateChanges)
-                CUtil.InvokeIfRequired(Trans.host.HostWindow, (Action<System.ComponentModel.ISynchronizeInvoke>)((obj) =>
+                CUtil.InvokeIfRequired(Trans.host.HostWindow, (obj) =>
                 {
                     SelectionChanged(this);
-                }));
+                });
         }
 
         /// <summary>
@@ -391,10 +391,10 @@ namespace PelneVio.geom
             // Only one repair runs at a time. A second request only shows a warning.
             if (procRepair != null)
             {
-                CUtil.InvokeIfRequired(Trans.host.HostWindow, (Action<System.ComponentModel.ISynchronizeInvoke>)((obj) =>
+                CUtil.InvokeIfRequired(Trans.host.HostWindow, (obj) =>
                 {
                     MessageBox.Show(Trans.host.HostWindow, Trans.T("L_REPAIR_IN_PROGRESS"), Trans.T("L_WARNING"), MessageBoxButtons.OK, MessageBoxIcon.Warning);
-                }));
+                });
                 return;
             }
             // Remembered so RepairExited can import the result back into this group.
@@ -487,10 +487,10 @@ namespace PelneVio.geom
                 procRepair = null;
                 FireSceneChanged();
                 FireMeshChanged();
-                CUtil.InvokeIfRequired(Trans.host.HostWindow, (Action<System.ComponentModel.ISynchronizeInvoke>)((obj) =>
+                CUtil.InvokeIfRequired(Trans.host.HostWindow, (obj) =>
                 {
                     MessageBox.Show(Trans.host.HostWindow, Trans.T("L_REPAIR_FAILED"), Trans.T("L_ERROR"), MessageBoxButtons.OK, MessageBoxIcon.Error);
-                }));
+                });
                 return;
             }
             string outFile = Trans.host.WorkingDirectory + Path.DirectorySeparatorChar + "repaired.3mf";
@@ -779,15 +779,15 @@ namespace PelneVio.geom
 
                 // Both the event and the callback are marshalled to the UI thread. The callback
                 // runs even when no file could be loaded.
-                CUtil.InvokeIfRequired(Trans.host.HostWindow, (Action<System.ComponentModel.ISynchronizeInvoke>)((obj) =>
+                CUtil.InvokeIfRequired(Trans.host.HostWindow, (obj) =>
                 {
                     FireSceneChanged();
-                }));
+                });
 
-                CUtil.InvokeIfRequired(Trans.host.HostWindow, (Action<System.ComponentModel.ISynchronizeInvoke>)((obj) =>
+                CUtil.InvokeIfRequired(Trans.host.HostWindow, (obj) =>
                 {
                     callback(progressPanel);
-                }));
+                });
             }
         }
 
@@ -941,11 +941,11 @@ namespace PelneVio.geom
             }
             if (AutosizeFailed)
             {
-                CUtil.InvokeIfRequired(Trans.host.HostWindow, (Action<System.ComponentModel.ISynchronizeInvoke>)((obj) =>
+                CUtil.InvokeIfRequired(Trans.host.HostWindow, (obj) =>
                 {
                     MessageBox.Show("Too many objects on printer bed for automatic packing.\r\nPacking disabled until elements are removed.",
                                     "Printer bed full", MessageBoxButtons.OK, MessageBoxIcon.Error);
-                }));
+                });
                 return;
             }
             // Offsets that center the packed block within the usable region.
