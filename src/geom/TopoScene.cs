@@ -517,9 +517,9 @@ namespace PelneVio.geom
             if (singleFile && filenames[0].EndsWith(".amf")) // multi hint file
             {
                 if (slicerHint == 1)
-                    AMFProcessor.ExportScene(this, filenames[0], 7, infillExtruder);
+                    AMFProcessor.ExportScene(this, filenames[0], AMFProcessor.OPTION_DONT_COMPRESS | AMFProcessor.OPTION_PRETTY_PRINT | AMFProcessor.OPTION_MERGE_GROUPS, infillExtruder);
                 else if (slicerHint == 2)
-                    AMFProcessor.ExportScene(this, filenames[0], 3, infillExtruder);
+                    AMFProcessor.ExportScene(this, filenames[0], AMFProcessor.OPTION_DONT_COMPRESS | AMFProcessor.OPTION_PRETTY_PRINT, infillExtruder);
                 else
                     AMFProcessor.ExportScene(this, filenames[0], 0, -1);
                 return;
@@ -869,7 +869,6 @@ namespace PelneVio.geom
             }
             foreach (TopoGroup tg in updated)
             {
-                interfaces.IPrinter p = Trans.host.ActivePrinter;
                 tg.ForceRefresh = true;
                 tg.UpdateOrigin();
                 tg.Land(true);
@@ -956,8 +955,8 @@ namespace PelneVio.geom
                 TopoGroup tg = (TopoGroup)pr.obj;
                 // Adding the border back puts each group's extended box minimum inside its
                 // padding.
-                float offsetx = offx + dx + (float)pr.x + border;
-                float offsety = offy + dy + (float)pr.y + border;
+                float offsetx = offx + dx + pr.x + border;
+                float offsety = offy + dy + pr.y + border;
                 tg.Position.x += (offsetx - tg.ExtendedBoundingBox.xMin);
                 tg.Position.y += (offsety - tg.ExtendedBoundingBox.yMin);
                 tg.UpdateBoundingBox();
