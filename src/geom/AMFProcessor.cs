@@ -57,7 +57,7 @@ namespace PelneVio.geom
             double unit = 1;
             double vx = 0, vy = 0, vz = 0;
             int v1 = 0, v2 = 0, v3 = 0;
-            int vertex_count = 0, object_count = 0, material_count = 0;
+            int material_id = 0;
             string meta_type = "";
 
             TopoModel model = null;
@@ -114,7 +114,7 @@ namespace PelneVio.geom
                             {
                                 model = new TopoModel();
                                 group.AddModel(model);
-                                material_count = 0;
+                                material_id = 0;
                                 while (reader.MoveToNextAttribute())
                                 {
                                     if (reader.Name == "materialid")
@@ -122,14 +122,14 @@ namespace PelneVio.geom
                                         // Material ids are read 0-based, matching the materialid
                                         // written on export, while the slic3r.extruder metadata is
                                         // written 1-based.
-                                        material_count = NumberConversion.ToInteger(reader.Value);
+                                        material_id = NumberConversion.ToInteger(reader.Value);
                                         // Material ids wrap into the available extruders. For
                                         // example, materialid 5 with 4 extruders gives extruder 1.
                                         // A volume without the attribute stays on extruder 0.
-                                        material_count = material_count % Trans.host.MaxExtruderCount;
+                                        material_id = material_id % Trans.host.MaxExtruderCount;
                                     }
                                 }
-                                model.ExtruderId = material_count;
+                                model.ExtruderId = material_id;
                             }
                             else if (reader.Name == "metadata")
                             {
@@ -150,9 +150,7 @@ namespace PelneVio.geom
                                 // of an object goes to the group rather than to a model of the
                                 // previous object.
                                 model = null;
-                                vertex_count = 0;
                                 vertices.Clear();
-                                object_count += 1;
                             }
 
                             // A self-closing element produces no EndElement node, so its entries
@@ -217,7 +215,6 @@ namespace PelneVio.geom
                                     }
                                     break;
                                 case "vertex":
-                                    vertex_count++;
                                     RHVector3 p = new RHVector3(vx, vy, vz);
                                     vertices.Add(p);
                                     break;
@@ -338,8 +335,6 @@ namespace PelneVio.geom
             FileStream fs = null;
             try
             {
-                IPrinter printer = Trans.host.ActivePrinter;
-
                 // Options are bit flags. The default of 0 writes a compressed file without
                 // indentation and keeps the groups separate.
                 bool do_compress = (OPTION_DONT_COMPRESS & options) == 0;
