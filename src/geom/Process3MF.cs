@@ -92,12 +92,11 @@ namespace PelneVio.geom
         /// </summary>
         private static string MatrixAsString(Matrix4d t)
         {
-            string res =
+            return
                 t.M11.ToString() + " " + t.M12.ToString() + " " + t.M13.ToString() + " " +
                 t.M21.ToString() + " " + t.M22.ToString() + " " + t.M23.ToString() + " " +
                 t.M31.ToString() + " " + t.M32.ToString() + " " + t.M33.ToString() + " " +
                 t.M41.ToString() + " " + t.M42.ToString() + " " + t.M43.ToString();
-            return res;
         }
 
 
@@ -109,9 +108,6 @@ namespace PelneVio.geom
         private static void ImportFromStream(TopoScene scene,Stream stream, TopoGroup forceGroup = null)
         {
             double unit = 1;
-            int count = 0;
-
-            int numModels = 0;
             TopoModel model = null;
             XmlTextReader reader = null;
             LinkedList<string> path = new LinkedList<string>();
@@ -150,7 +146,6 @@ namespace PelneVio.geom
                             }
                             else if (reader.Name == "vertex")
                             {
-                                count++;
                                 double x = 0, y = 0, z = 0;
                                 while (reader.MoveToNextAttribute())
                                 {
@@ -189,9 +184,7 @@ namespace PelneVio.geom
                             }
                             else if (reader.Name == "object")
                             {
-                                count = 0;
                                 v.Clear();
-                                numModels++;
                                 string id = "";
                                 string name = "Unknown";
                                 model = new TopoModel();
@@ -429,10 +422,9 @@ namespace PelneVio.geom
         {
             try
             {
-                var host = Trans.host.ActivePrinter;
                 MemoryStream stream = null;
                 Ionic.Zip.ZipFile zipPackage = null;
-                XmlTextWriter gr = null;
+                XmlTextWriter writer = null;
 
 
                 zipPackage = new Ionic.Zip.ZipFile();
@@ -441,29 +433,29 @@ namespace PelneVio.geom
                 // readers will not find the model.
                 zipPackage.AddEntry("_rels/.rels", @"<?xml version=""1.0"" encoding=""UTF-8""?><Relationships xmlns=""http://schemas.openxmlformats.org/package/2006/relationships""><Relationship Target=""/3D/3dmodel.model"" Id=""rel0"" Type=""http://schemas.microsoft.com/3dmanufacturing/2013/01/3dmodel"" /></Relationships>");
                 stream = new MemoryStream();
-                gr = new XmlTextWriter(stream, System.Text.Encoding.UTF8);
-                gr.Formatting = Formatting.None;
+                writer = new XmlTextWriter(stream, System.Text.Encoding.UTF8);
+                writer.Formatting = Formatting.None;
 
-                gr.WriteStartDocument();
-                gr.WriteStartElement("model");
-                gr.WriteAttributeString("unit", "millimeter");
-                gr.WriteAttributeString("xml:lang", "en-US");
-                gr.WriteAttributeString("xmlns:m", "http://schemas.microsoft.com/3dmanufacturing/material/2015/02");
-                gr.WriteAttributeString("xmlns", "http://schemas.microsoft.com/3dmanufacturing/core/2015/02");
+                writer.WriteStartDocument();
+                writer.WriteStartElement("model");
+                writer.WriteAttributeString("unit", "millimeter");
+                writer.WriteAttributeString("xml:lang", "en-US");
+                writer.WriteAttributeString("xmlns:m", "http://schemas.microsoft.com/3dmanufacturing/material/2015/02");
+                writer.WriteAttributeString("xmlns", "http://schemas.microsoft.com/3dmanufacturing/core/2015/02");
 
 
 
-                gr.WriteStartElement("metadata");
-                gr.WriteAttributeString("name", "CreationDate");
-                gr.WriteString(DateTime.Now.ToShortDateString());
-                gr.WriteEndElement();
+                writer.WriteStartElement("metadata");
+                writer.WriteAttributeString("name", "CreationDate");
+                writer.WriteString(DateTime.Now.ToShortDateString());
+                writer.WriteEndElement();
 
-                gr.WriteStartElement("metadata");
-                gr.WriteAttributeString("name", "Description");
-                gr.WriteString("Created by Garrotro-Host");
-                gr.WriteEndElement();
+                writer.WriteStartElement("metadata");
+                writer.WriteAttributeString("name", "Description");
+                writer.WriteString("Created by Garrotro-Host");
+                writer.WriteEndElement();
 
-                gr.WriteStartElement("resources");
+                writer.WriteStartElement("resources");
 
                 int objectId = 1;
                 foreach (TopoGroup g in scene.Groups)
@@ -473,45 +465,45 @@ namespace PelneVio.geom
                         // Refreshes the group matrix that the build section reads below.
                         g.UpdateMatrix();
 
-                        gr.WriteStartElement("object");
-                        gr.WriteAttributeString("id", objectId.ToString());
-                        gr.WriteAttributeString("name", model.Name);
-                        gr.WriteAttributeString("type", "model");
-                        gr.WriteStartElement("mesh");
-                        gr.WriteStartElement("vertices");
+                        writer.WriteStartElement("object");
+                        writer.WriteAttributeString("id", objectId.ToString());
+                        writer.WriteAttributeString("name", model.Name);
+                        writer.WriteAttributeString("type", "model");
+                        writer.WriteStartElement("mesh");
+                        writer.WriteStartElement("vertices");
                         // Triangles refer to vertices by their position in the list just written.
                         Dictionary<TopoVertex, int> vertexIndex = new Dictionary<TopoVertex, int>();
                         int j = 0;
                         foreach (TopoVertex v in model.vertices)
                         {
                             RHVector3 p = v.pos;
-                            gr.WriteStartElement("vertex");
-                            gr.WriteAttributeString("x", NumberConversion.ToString(p.x));
-                            gr.WriteAttributeString("y", NumberConversion.ToString(p.y));
-                            gr.WriteAttributeString("z", NumberConversion.ToString(p.z));
-                            gr.WriteEndElement();
+                            writer.WriteStartElement("vertex");
+                            writer.WriteAttributeString("x", NumberConversion.ToString(p.x));
+                            writer.WriteAttributeString("y", NumberConversion.ToString(p.y));
+                            writer.WriteAttributeString("z", NumberConversion.ToString(p.z));
+                            writer.WriteEndElement();
                             vertexIndex[v] = j++;
                         }
-                        gr.WriteEndElement();
-                        gr.WriteStartElement("triangles");
+                        writer.WriteEndElement();
+                        writer.WriteStartElement("triangles");
                         foreach (TopoTriangle trg in model.triangles)
                         {
-                            gr.WriteStartElement("triangle");
-                            gr.WriteAttributeString("v1", vertexIndex[trg.vertices[0]].ToString());
-                            gr.WriteAttributeString("v2", vertexIndex[trg.vertices[1]].ToString());
-                            gr.WriteAttributeString("v3", vertexIndex[trg.vertices[2]].ToString());
-                            gr.WriteEndElement();
+                            writer.WriteStartElement("triangle");
+                            writer.WriteAttributeString("v1", vertexIndex[trg.vertices[0]].ToString());
+                            writer.WriteAttributeString("v2", vertexIndex[trg.vertices[1]].ToString());
+                            writer.WriteAttributeString("v3", vertexIndex[trg.vertices[2]].ToString());
+                            writer.WriteEndElement();
                         }
-                        gr.WriteEndElement();
-                        gr.WriteEndElement();
-                        gr.WriteEndElement();
+                        writer.WriteEndElement();
+                        writer.WriteEndElement();
+                        writer.WriteEndElement();
                         vertexIndex.Clear();
                         objectId++;
                     }
                 }
-                gr.WriteEndElement();
+                writer.WriteEndElement();
 
-                gr.WriteStartElement("build");
+                writer.WriteStartElement("build");
                 // Build items are numbered in the same group and model order as the objects above,
                 // so item N points at object N. Both loops must walk the scene identically.
                 objectId = 1;
@@ -526,18 +518,18 @@ namespace PelneVio.geom
                           NumberConversion.ToString(mat.M41) + " " + NumberConversion.ToString(mat.M42) + " " + NumberConversion.ToString(mat.M43);
                         if (!keepTransformations)
                             t = "1 0 0 0 1 0 0 0 1 0 0 0"; // Identity
-                        gr.WriteStartElement("item");
-                        gr.WriteAttributeString("objectid", objectId.ToString());
-                        gr.WriteAttributeString("transform", t);
-                        gr.WriteEndElement();
+                        writer.WriteStartElement("item");
+                        writer.WriteAttributeString("objectid", objectId.ToString());
+                        writer.WriteAttributeString("transform", t);
+                        writer.WriteEndElement();
                         objectId++;
                     }
                 }
-                gr.WriteEndElement();
-                gr.WriteEndElement();
+                writer.WriteEndElement();
+                writer.WriteEndElement();
                 // The writer buffers output, so it is flushed before the stream is rewound and
                 // handed to the archive.
-                gr.Flush();
+                writer.Flush();
                 stream.Seek(0, SeekOrigin.Begin);
                 // The archive reads this stream when saving, so it stays open until Save.
                 zipPackage.AddEntry("3D/3dmodel.model", stream);
