@@ -41,8 +41,7 @@ namespace PelneVio.utils
                 path = _path;
             }
             name = Path.GetFileNameWithoutExtension(path);
-            IniSection cur = null;
-            cur = new IniSection("", this);
+            IniSection cur = new IniSection("", this);
             sections.Add("", cur);
             if (!File.Exists(path))
             {

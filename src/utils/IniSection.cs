@@ -143,7 +143,7 @@ namespace PelneVio.utils
                 cond = cond.Trim();
                 string key, value;
                 bool isNumeric;
-                string printerKey;
+                string printerValue;
                 if (SplitOperator(" or ", cond, out key, out value, out isNumeric))
                 {
                     return MatchesSingleCondition(key) || MatchesSingleCondition(value);
@@ -151,23 +151,23 @@ namespace PelneVio.utils
                 if (SplitOperator("=~", cond, out key, out value, out isNumeric))
                 {
                     Regex re = new Regex(value.Substring(1, value.Length - 2), RegexOptions.IgnoreCase);
-                    printerKey = StringValue(key);
+                    printerValue = StringValue(key);
                     // A key without a value never matches, for both =~ and !~.
-                    if (printerKey == null)
+                    if (printerValue == null)
                     {
                         return false;
                     }
-                    return re.IsMatch(printerKey);
+                    return re.IsMatch(printerValue);
                 }
                 if (SplitOperator("!~", cond, out key, out value, out isNumeric))
                 {
                     Regex re = new Regex(value.Substring(1, value.Length - 2), RegexOptions.IgnoreCase);
-                    printerKey = StringValue(key);
-                    if (printerKey == null)
+                    printerValue = StringValue(key);
+                    if (printerValue == null)
                     {
                         return false;
                     }
-                    return !re.IsMatch(printerKey);
+                    return !re.IsMatch(printerValue);
                 }
                 if (SplitOperator("==", cond, out key, out value, out isNumeric))
                 {
@@ -254,11 +254,11 @@ namespace PelneVio.utils
                     return false;
                 }
                 // Else must be a string or a number
-                printerKey = GetStringValue(cond);
+                printerValue = GetStringValue(cond);
                 // A bare key is true when its value is non-empty and its integer value is nonzero.
-                if (printerKey != null && printerKey.Length > 0)
+                if (printerValue != null && printerValue.Length > 0)
                 {
-                    return NumberConversion.ToInteger(printerKey) != 0;
+                    return NumberConversion.ToInteger(printerValue) != 0;
                 }
                 Console.WriteLine("Unparsable condition:" + cond);
             }
@@ -283,7 +283,7 @@ namespace PelneVio.utils
             int cnt = 0;
             bool quote = false;
             int bstart = -1, bend = -1;
-            StringBuilder commandREd = new StringBuilder();
+            StringBuilder reduced = new StringBuilder();
             while (t < cond.Length)
             {
                 char c = cond[t++];
@@ -306,17 +306,17 @@ namespace PelneVio.utils
                     if (cnt == 0)
                     {
                         bend = t - 1;
-                        commandREd.Append(" " + MatchesPrinterCondition(cond.Substring(bstart + 1, bend - bstart - 1)).ToString() + " ");
+                        reduced.Append(" " + MatchesPrinterCondition(cond.Substring(bstart + 1, bend - bstart - 1)).ToString() + " ");
                     }
                 }
                 else if (cnt == 0)
                 {
-                    commandREd.Append(c);
+                    reduced.Append(c);
                 }
             }
             if (bend != -1)
             {
-                return MatchesPrinterCondition(commandREd.ToString());
+                return MatchesPrinterCondition(reduced.ToString());
             }
             string[] conds = cond.Split(new string[] { " and " }, StringSplitOptions.RemoveEmptyEntries);
             if (conds.Length == 1)
@@ -441,14 +441,12 @@ namespace PelneVio.utils
             {
                 // The default is looked up with the full key, so an indexed key like
                 // "nozzle_diameter[1]" gets "" here, never null.
-                string textValue = GetDefaultKeyValue(key);
-                return textValue;
+                return GetDefaultKeyValue(key);
             }
             string[] p = t.Split(new char[] { ',' });
             if (index < 0 || index >= p.Length)
             {
-                string textValue = GetDefaultKeyValue(key);
-                return textValue;
+                return GetDefaultKeyValue(key);
             }
             return p[index].Trim();
         }
