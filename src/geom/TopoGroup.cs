@@ -1,7 +1,6 @@
 using OpenTK;
 using PelneVio.interfaces;
 using PelneVio.utils;
-using System;
 using System.Collections.Generic;
 using System.ComponentModel;
 
@@ -99,10 +98,10 @@ namespace PelneVio.geom
         {
             PropertyChangedEventHandler handler = PropertyChanged;
             if (handler != null)
-                CUtil.InvokeIfRequired(Trans.host.HostWindow, (Action<ISynchronizeInvoke>)((obj) =>
+                CUtil.InvokeIfRequired(Trans.host.HostWindow, (obj) =>
                 {
                     handler(this, new PropertyChangedEventArgs(propertyName));
-                }));
+                });
         }
 
         private Matrix4d scaleRotation()
